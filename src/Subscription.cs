@@ -1,0 +1,3 @@
+namespace ALBELOR.MQ;
+
+public record Subscription(IMessageBus Bus, Type MessageType, Action<object?> Action) : ISubscription;
