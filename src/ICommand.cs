@@ -1,0 +1,6 @@
+namespace ALBELOR.MQ;
+
+// marks a command: a message that Send hands to its single handler
+public interface ICommand
+{
+}
