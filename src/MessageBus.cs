@@ -21,7 +21,13 @@ public class MessageBus : IMessageBus
 			Name = "MessageBusWorker",
 			IsBackground = true,
 		};
-		Worker.Start();
+
+		// return only once the worker waits on its monitor, so no pulse is lost
+		lock (Worker)
+		{
+			Worker.Start();
+			Monitor.Wait(Worker);
+		}
 	}
 
 	private List<ISubscription>? SubscriptionsOfType(Type type)
@@ -166,6 +172,8 @@ public class MessageBus : IMessageBus
 	{
 		lock (Worker)
 		{
+			// alert the constructor that this thread holds the monitor
+			Monitor.Pulse(Worker);
 			while (true)
 			{
 				// wait forever for the outside thread to release the Worker monitor

@@ -12,8 +12,8 @@ public class MessageBusTests
 	}
 
 	// calls the bus from a pool thread, never the bus's own, and fails instead of hanging
-	private static void OffBus(Action action) =>
-		Assert.True(Task.Run(action).Wait(TimeSpan.FromSeconds(3)), "the bus did not return in time");
+	private static void OffBus(Action action, int seconds = 3) =>
+		Assert.True(Task.Run(action).Wait(TimeSpan.FromSeconds(seconds)), "the bus did not return in time");
 
 	[Fact]
 	public void PublishReachesEveryExactTypeSubscriberInOrderOnTheWorker()
@@ -144,5 +144,19 @@ public class MessageBusTests
 
 		Assert.Equal(0, overlaps);
 		Assert.Equal(50, inner);
+	}
+
+	[Fact]
+	public void NewBusDeliversAMessagePublishedAtOnce()
+	{
+		// a lost message holds its Publish for five minutes: the bound covers all 500 buses
+		OffBus(() => Parallel.For(0, 500, i =>
+		{
+			MessageBus bus = new();
+			bool received = false;
+			bus.Subscribe<string>(_ => received = true);
+			bus.Publish("x");
+			Assert.True(received, $"bus {i} lost its first message");
+		}), 10);
 	}
 }
