@@ -30,6 +30,10 @@ public class MessageBus : IMessageBus
 		}
 	}
 
+	// a handler on the bus thread runs while its outside caller holds LockObject,
+	// so it changes the subscriptions without taking that lock again
+	private object SubscriptionsLock => Environment.CurrentManagedThreadId == Worker.ManagedThreadId ? new object() : LockObject;
+
 	private List<ISubscription>? SubscriptionsOfType(Type type)
 	{
 		return Subscriptions.TryGetValue(type, out List<ISubscription>? list) ? list : null;
@@ -37,7 +41,7 @@ public class MessageBus : IMessageBus
 
 	public void Unsubscribe(ISubscription subscription)
 	{
-		lock (LockObject)
+		lock (SubscriptionsLock)
 		{
 			List<ISubscription>? subscriptions = SubscriptionsOfType(subscription.MessageType);
 			subscriptions?.Remove(subscription);
@@ -62,7 +66,7 @@ public class MessageBus : IMessageBus
 
 	private void Subscribe(Subscription subscription)
 	{
-		lock (LockObject)
+		lock (SubscriptionsLock)
 		{
 			List<ISubscription>? subscriptions = SubscriptionsOfType(subscription.MessageType);
 			if (subscriptions == null)

@@ -116,13 +116,23 @@ public class MessageBusTests
 		Assert.Same(bus, first.Bus);
 		Assert.Equal(typeof(string), first.MessageType);
 
+		// a handler may change the subscriptions while an outside thread waits for it
+		ISubscription once = null!;
+		once = bus.Subscribe<int>(_ =>
+		{
+			bus.Unsubscribe(once);
+			bus.Subscribe<int>(i => received.Add($"later {i}"));
+		});
+
 		OffBus(() =>
 		{
 			bus.Unsubscribe(first);
 			bus.Publish("x");
+			bus.Publish(1);
+			bus.Publish(2);
 		});
 
-		Assert.Equal(["second"], received);
+		Assert.Equal(["second", "later 2"], received);
 	}
 
 	[Fact]
