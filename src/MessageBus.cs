@@ -43,8 +43,7 @@ public class MessageBus : IMessageBus
 	{
 		lock (SubscriptionsLock)
 		{
-			List<ISubscription>? subscriptions = SubscriptionsOfType(subscription.MessageType);
-			subscriptions?.Remove(subscription);
+			SubscriptionsOfType(subscription.MessageType)?.Remove(subscription);
 		}
 	}
 
